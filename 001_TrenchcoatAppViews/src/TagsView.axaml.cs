@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Trenchcoat.App.ViewModels;
+
+namespace Trenchcoat.App.Views;
+
+public partial class TagsView : UserControl
+{
+    /// <summary>
+    /// Loads the markup layout; the DataContext must be a TagsViewModel for its compiled bindings.
+    /// </summary>
+    public TagsView() { InitializeComponent(); }
+}

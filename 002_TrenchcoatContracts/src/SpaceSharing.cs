@@ -1,0 +1,11 @@
+namespace Trenchcoat.Contracts
+{
+    /// <summary>
+    /// DeviceOnly is the zero member, so unset values mean DeviceOnly.
+    /// </summary>
+    public enum SpaceSharing
+    {
+        DeviceOnly,
+        Shared,
+    }
+}
