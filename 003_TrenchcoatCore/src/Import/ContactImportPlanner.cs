@@ -120,19 +120,19 @@ public static class ContactImportPlanner
             return candidate;
         }
 
-        // An individual's organization, job title and website fill their own fields; for any
-        // other kind they go into the notes as a context line instead.
-        var individual = existing.Kind == ContactKind.Person;
+        // A professional's organization, job title and website fill their own fields; for a
+        // personal contact they go into the notes as a context line instead.
+        var professional = existing.Kind == ContactKind.Professional;
         var first = Fill(existing.FirstName, incoming.FirstName, "first name");
         var last = Fill(existing.LastName, incoming.LastName, "last name");
         var phone = Fill(existing.Phone, incoming.Phone, "phone");
         var notes = Fill(existing.Notes, incoming.Notes, "notes");
-        // Only Person keeps organization, job title and website as fields; other kinds keep their
-        // existing values and get a notes line instead.
-        var organization = individual ? Fill(existing.Organization, incoming.Organization, "organization") : existing.Organization;
-        var jobTitle = individual ? Fill(existing.JobTitle, incoming.JobTitle, "job title") : existing.JobTitle;
-        var website = individual ? Fill(existing.Website, incoming.Website, "website") : existing.Website;
-        if (!individual)
+        // Only Professional keeps organization, job title and website as fields; a personal
+        // contact keeps its existing values and gets a notes line instead.
+        var organization = professional ? Fill(existing.Organization, incoming.Organization, "organization") : existing.Organization;
+        var jobTitle = professional ? Fill(existing.JobTitle, incoming.JobTitle, "job title") : existing.JobTitle;
+        var website = professional ? Fill(existing.Website, incoming.Website, "website") : existing.Website;
+        if (!professional)
         {
             // Appended context lines, deduped against what's already there so a re-import
             // doesn't stack copies; omitted entirely when nothing in the import's set is new,

@@ -225,11 +225,11 @@ public sealed class SpaceRegistry : ISpaceDirectory
     /// <summary>
     /// Record a connection to a service inside a space, named by the owner.
     ///
-    /// <para>The storage default is <see cref="ConnectionStorage.CacheOnly"/>; this method
+    /// <para>The storage default is <see cref="ConnectionStorage.LocalOnly"/>; this method
     /// records whatever storage it is given.</para>
     /// </summary>
     public Connection AddConnection(Guid spaceId, string service, string name,
-                                    ConnectionStorage storage = ConnectionStorage.CacheOnly)
+                                    ConnectionStorage storage = ConnectionStorage.LocalOnly)
     {
         Connection added;
         lock (_gate)
