@@ -255,8 +255,8 @@ public sealed class ContactsViewModel : ReactiveObject
             // whatever editor was there before.
             Import = new ContactImportViewModel(
                 file.Name, plan, _store,
-                onCompleted: CompleteImportAsync,
-                onCancel: () => Import = null);
+                completed: CompleteImportAsync,
+                cancelled: () => Import = null);
         }
         catch (ImportFormatException e)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Trenchcoat.App.ViewModels.Services;
 using Trenchcoat.Contracts;
@@ -64,7 +65,7 @@ public sealed class MainViewModel : ReactiveObject
                 NavigateCommand.Execute(NavPage.Settings).Subscribe());
             // Every page shows the current space, so switching spaces
             // reloads the page that is on screen.
-            spaces.CurrentChanged += _ => _ = RefreshCurrentPageAsync();
+            spaces.CurrentChanged += space => _ = RefreshCurrentPageAsync();
         }
 
         // The saved setting is written from the service after the toggle, so it records the theme
@@ -94,6 +95,7 @@ public sealed class MainViewModel : ReactiveObject
             this.RaisePropertyChanged(nameof(IsTagsSelected));
             this.RaisePropertyChanged(nameof(IsThreadsSelected));
             this.RaisePropertyChanged(nameof(IsSettingsSelected));
+            this.RaisePropertyChanged(nameof(PageTitle));
         });
     }
 
@@ -137,6 +139,9 @@ public sealed class MainViewModel : ReactiveObject
     public bool IsTagsSelected => CurrentNav == NavPage.Tags;
     public bool IsThreadsSelected => CurrentNav == NavPage.Threads;
     public bool IsSettingsSelected => CurrentNav == NavPage.Settings;
+
+    /// <summary>The current page's name, shown in the title bar.</summary>
+    public string PageTitle => CurrentNav.ToString().ToLowerInvariant();
 
     public async Task InitializeAsync()
     {

@@ -29,8 +29,8 @@ public sealed class SpaceRowViewModel : ReactiveObject
         IsCurrent = isCurrent;
         // Save is enabled only while IsDirty is true, so an unchanged row cannot be saved.
         SaveCommand = ReactiveCommand.Create(Save, this.WhenAnyValue(x => x.IsDirty));
-        DeviceOnlyCommand = ReactiveCommand.Create(() => IsDeviceOnly = true);
-        SharedCommand = ReactiveCommand.Create(() => IsDeviceOnly = false);
+        DeviceOnlyCommand = ReactiveCommand.Create(() => { IsDeviceOnly = true; });
+        SharedCommand = ReactiveCommand.Create(() => { IsDeviceOnly = false; });
     }
 
     public Guid Id => _space.Id;

@@ -27,8 +27,8 @@ public sealed class SpaceSettingsViewModel : ReactiveObject
     {
         _directory = directory;
         AddCommand = ReactiveCommand.Create(Add);
-        NewDeviceOnlyCommand = ReactiveCommand.Create(() => NewIsDeviceOnly = true);
-        NewSharedCommand = ReactiveCommand.Create(() => NewIsDeviceOnly = false);
+        NewDeviceOnlyCommand = ReactiveCommand.Create(() => { NewIsDeviceOnly = true; });
+        NewSharedCommand = ReactiveCommand.Create(() => { NewIsDeviceOnly = false; });
         // Rows are rebuilt on every list or current-space change, which discards unsaved edits in
         // any row.
         directory.ListChanged += Reload;
