@@ -8,11 +8,6 @@ namespace Trenchcoat.App.Views
 {
     public partial class ContactsView : UserControl
     {
-        public ContactsView()
-        {
-            InitializeComponent();
-        }
-
         private static class ContactTemplates
         {
             public static Control BuildFilterPanel()
@@ -27,7 +22,7 @@ namespace Trenchcoat.App.Views
                 // Toggles the "selected" style class with the item's IsSelected.
                 chip.BindClass("selected", new Binding("IsSelected"), null);
                 chip.Bind(ContentControl.ContentProperty, new Binding("Name"));
-                chip.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+                chip.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
                 // Space goes only on the right and bottom, so wrapped chips stay apart without a
                 // gap at the panel's top-left edge.
                 chip.Margin = new Thickness(0d, 0d, 6d, 6d);
@@ -45,7 +40,7 @@ namespace Trenchcoat.App.Views
                 chip.Classes.Add("chip");
                 chip.BindClass("selected", new Binding("IsSelected"), null);
                 chip.Bind(ContentControl.ContentProperty, new Binding("Name"));
-                chip.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+                chip.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
                 chip.Margin = new Thickness(0d, 0d, 6d, 6d);
                 return chip;
             }
@@ -75,7 +70,7 @@ namespace Trenchcoat.App.Views
 
                 var subtitle = new TextBlock();
                 subtitle.Classes.Add("caption");
-                subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+                subtitle.Bind(TextBlock.TextProperty, new Binding("SubLine"));
                 details.Children.Add(subtitle);
 
                 var email = new TextBlock();
@@ -83,15 +78,15 @@ namespace Trenchcoat.App.Views
                 // A resource observable, not a one-off lookup, so the brush resolves once the
                 // control joins the tree and follows later resource changes.
                 email.Bind(TextBlock.ForegroundProperty, email.GetResourceObservable("GutBrush"));
-                email.Bind(TextBlock.TextProperty, new Binding("Email"));
-                email.Bind(Visual.IsVisibleProperty, new Binding("HasEmail"));
+                email.Bind(TextBlock.TextProperty, new Binding("TagLine"));
+                email.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
                 details.Children.Add(email);
 
                 var notes = new TextBlock();
                 notes.Classes.Add("caption");
                 notes.Bind(TextBlock.ForegroundProperty, notes.GetResourceObservable("GutBrush"));
-                notes.Bind(TextBlock.TextProperty, new Binding("Notes"));
-                notes.Bind(Visual.IsVisibleProperty, new Binding("HasNotes"));
+                notes.Bind(TextBlock.TextProperty, new Binding("ThreadLine"));
+                notes.Bind(Visual.IsVisibleProperty, new Binding("HasThreads"));
                 // Trimming works only because the star column limits the width; in an Auto column
                 // the text would widen the row instead.
                 notes.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -108,7 +103,7 @@ namespace Trenchcoat.App.Views
 
                 var status = new TextBlock();
                 status.Classes.Add("muted");
-                status.Bind(TextBlock.TextProperty, new Binding("Status"));
+                status.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
                 pill.Child = status;
 
                 return row;

@@ -20,11 +20,6 @@ public partial class ContactsView : UserControl
     public static IDataTemplate CaptionTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildCaption());
 
-    public ContactsView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildContactRow()
     {
         var row = new Border();
@@ -45,7 +40,7 @@ public partial class ContactsView : UserControl
 
         var detail = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         detail.Classes.Add("caption");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("SubLine"));
         details.Children.Add(detail);
 
         var note = new TextBlock();
@@ -53,23 +48,23 @@ public partial class ContactsView : UserControl
         // Resolved as an observable because the row is not yet in the visual tree here, so a
         // one-off lookup would find nothing. It also follows later resource changes.
         note.Bind(TextBlock.ForegroundProperty, note.GetResourceObservable("GutBrush"));
-        note.Bind(TextBlock.TextProperty, new Binding("Note"));
-        note.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
+        note.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        note.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
         details.Children.Add(note);
 
         var warning = new TextBlock();
         warning.Classes.Add("caption");
         warning.Bind(TextBlock.ForegroundProperty, warning.GetResourceObservable("WarnBrush"));
-        warning.Bind(TextBlock.TextProperty, new Binding("Warning"));
-        warning.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+        warning.Bind(TextBlock.TextProperty, new Binding("WarningLine"));
+        warning.Bind(Visual.IsVisibleProperty, new Binding("HasWarnings"));
         warning.TextWrapping = TextWrapping.Wrap;
         details.Children.Add(warning);
 
         var pill = new Border();
         Grid.SetColumn(pill, 1);
         pill.Classes.Add("pill");
-        pill.BindClass("success", new Binding("IsOnline"), null);
-        pill.BindClass("accent", new Binding("IsHighlighted"), null);
+        pill.BindClass("success", new Binding("IsCreate"), null);
+        pill.BindClass("accent", new Binding("IsUpdate"), null);
         // Top alignment keeps the tag level with the name when a wrapped warning makes the row
         // taller.
         pill.VerticalAlignment = VerticalAlignment.Top;
@@ -78,7 +73,7 @@ public partial class ContactsView : UserControl
 
         var status = new TextBlock();
         status.Classes.Add("muted");
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("ActionLabel"));
         pill.Child = status;
 
         return row;

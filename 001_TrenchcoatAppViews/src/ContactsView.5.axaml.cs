@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Trenchcoat.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Trenchcoat.App.Views;
 
@@ -18,17 +19,12 @@ public partial class ContactsView : UserControl
 
     private static readonly FuncDataTemplate<object> ChipTemplate = new((_, _) => BuildChip());
 
-    public ContactsView()
-    {
-        InitializeComponent();
-    }
-
     protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnLoaded(e);
         // Tunnel routing runs this handler before the focused child, so a TextBox cannot consume
         // the keys first. OnUnloaded removes it, so reloading the view never leaves two handlers.
-        this.AddHandler(InputElement.KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutedStrategies.Tunnel);
+        this.AddHandler(InputElement.KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
     }
 
     protected override void OnUnloaded(Avalonia.Interactivity.RoutedEventArgs e)
@@ -48,7 +44,7 @@ public partial class ContactsView : UserControl
         // being edited.
         if ((e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0 && e.Key == Key.S)
         {
-            vm.IdentitySaveCommand.Execute(null);
+            vm.SaveCommand.Execute().Subscribe();
             e.Handled = true;
         }
         else if (inTextBox)
@@ -58,17 +54,17 @@ public partial class ContactsView : UserControl
         }
         else if (e.Key == Key.S && (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) == 0)
         {
-            vm.StartPairingCommand.Execute(null);
+            vm.NewContactCommand.Execute().Subscribe();
             e.Handled = true;
         }
         else if (e.Key == Key.I)
         {
-            vm.ImportPeerCommand.Execute(null);
+            vm.ImportCommand.Execute().Subscribe();
             e.Handled = true;
         }
         else if (e.Key == Key.R)
         {
-            vm.RefreshPairingCommand.Execute(null);
+            vm.RefreshCommand.Execute().Subscribe();
             e.Handled = true;
         }
     }
@@ -121,8 +117,8 @@ public partial class ContactsView : UserControl
         chip.Classes.Add("chip");
         // Toggles the "selected" style class as IsSelected changes.
         chip.BindClass("selected", new Binding("IsSelected"), null);
-        chip.Bind(ContentControl.ContentProperty, new Binding("Name"));
-        chip.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        chip.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        chip.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
         return chip;
     }
 }

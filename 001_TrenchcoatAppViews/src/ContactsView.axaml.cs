@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Trenchcoat.App.ViewModels;
 
 namespace Trenchcoat.App.Views;
 
@@ -14,5 +16,8 @@ public partial class ContactsView : UserControl
     {
         // Must run before any named control or markup content is accessed.
         InitializeComponent();
+        // The list rows and the editor are built in code by the builders in the other pieces.
+        ContactList.ItemTemplate = new FuncDataTemplate<ContactItem>((_, _) => ContactTemplates.BuildContactRow());
+        EditorHost.Content = BuildContactEditor();
     }
 }

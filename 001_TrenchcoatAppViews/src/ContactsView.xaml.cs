@@ -10,15 +10,10 @@ namespace Trenchcoat.App.Views;
 
 public partial class ContactsView : UserControl
 {
-    public ContactsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the record editor in code. Every plain binding resolves against this view's
     /// DataContext, so that context must expose IsNew, KindIndex, the name, phone and note fields,
-    /// Emails, Tags, Threads, HasError, ErrorMessage and IsConfirmingDelete.
+    /// Emails, Tags, Threads, HasValidationMessage, ValidationMessage and ConfirmingDelete.
     /// </summary>
     private Control BuildContactEditor()
     {
@@ -89,7 +84,7 @@ public partial class ContactsView : UserControl
         root.Children.Add(Upper("emails", new Thickness(0, 24, 0, 8)));
         var emails = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<EmailEntryViewModel>((_, _) => BuildEmailEntry())
+            ItemTemplate = EmailRowTemplate
         };
         emails.Bind(ItemsControl.ItemsSourceProperty, new Binding("Emails"));
         root.Children.Add(emails);
@@ -101,8 +96,8 @@ public partial class ContactsView : UserControl
         root.Children.Add(Upper("tags", new Thickness(0, 24, 0, 8)));
         var tags = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => BuildTagsPanel()),
-            ItemTemplate = new FuncDataTemplate<TagFilterChip>((_, _) => BuildTagChip())
+            ItemsPanel = ChipPanelTemplate,
+            ItemTemplate = new FuncDataTemplate<TagFilterChip>((_, _) => ContactTemplates.BuildTagChip())
         };
         tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
         // The list is visible only when Count is nonzero, and the caption below negates the same
@@ -117,8 +112,8 @@ public partial class ContactsView : UserControl
         root.Children.Add(Upper("threads", new Thickness(0, 24, 0, 8)));
         var threads = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => BuildThreadsPanel()),
-            ItemTemplate = new FuncDataTemplate<ThreadFilterChip>((_, _) => BuildThreadChip())
+            ItemsPanel = ChipPanelTemplate,
+            ItemTemplate = ChipTemplate
         };
         threads.Bind(ItemsControl.ItemsSourceProperty, new Binding("Threads"));
         // Same pairing as tags, with the caption below shown only when Count is zero.
@@ -139,9 +134,9 @@ public partial class ContactsView : UserControl
         root.Children.Add(notes);
 
         var error = new Border { Classes = { "banner", "error" }, Margin = new Thickness(0, 20, 0, 0) };
-        error.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        error.Bind(Visual.IsVisibleProperty, new Binding("HasValidationMessage"));
         var errorText = new TextBlock { Classes = { "caption" }, TextWrapping = TextWrapping.Wrap };
-        errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("ValidationMessage"));
         error.Child = errorText;
         root.Children.Add(error);
 
@@ -164,14 +159,14 @@ public partial class ContactsView : UserControl
         // New records have nothing to delete, so the button appears only for existing ones.
         delete.Bind(Visual.IsVisibleProperty, new Binding("!IsNew"));
         delete.Bind(Button.CommandProperty, RootCommand("DeleteCommand"));
-        // Both labels share one Panel and bind to opposite values of IsConfirmingDelete, so the
+        // Both labels share one Panel and bind to opposite values of ConfirmingDelete, so the
         // button shows one label at a time for the two-step delete.
         var deleteContent = new Panel();
         var deleteText = new TextBlock { Text = "delete" };
-        deleteText.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingDelete"));
+        deleteText.Bind(Visual.IsVisibleProperty, new Binding("!ConfirmingDelete"));
         deleteContent.Children.Add(deleteText);
         var confirmText = new TextBlock { Text = "confirm delete?" };
-        confirmText.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingDelete"));
+        confirmText.Bind(Visual.IsVisibleProperty, new Binding("ConfirmingDelete"));
         deleteContent.Children.Add(confirmText);
         delete.Content = deleteContent;
         actions.Children.Add(delete);
@@ -221,6 +216,6 @@ public partial class ContactsView : UserControl
     /// Resolves the command through the DataContext of the element named "Root", not the editor's
     /// own DataContext, so save, revert and delete must live on that outer context.
     /// </summary>
-    private static Binding RootCommand(string command) =>
-        new Binding($"DataContext.{command}") { ElementName = "Root" };
+    private Binding RootCommand(string command) =>
+        new Binding($"DataContext.{command}") { Source = this.FindControl<ContactsView>("Root") };
 }

@@ -39,11 +39,12 @@ public sealed class ContactEditorViewModel : ReactiveObject
         _notes = contact.Notes;
 
         foreach (var email in contact.Emails) AddEmail(email.Label, email.Address);
-        Tags = [.. tags.OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
-                       .Select(t => new TagFilterChip(t, contact.TagIds.Contains(t.Id)))];
-        Threads = [.. threads.OrderBy(t => t.Service, StringComparer.OrdinalIgnoreCase)
-                             .ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
-                             .Select(t => new ThreadFilterChip(t, contact.ThreadIds.Contains(t.Id)))];
+        // Lists, so the view's reflection bindings find a public Count.
+        Tags = tags.OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
+                   .Select(t => new TagFilterChip(t, contact.TagIds.Contains(t.Id))).ToList();
+        Threads = threads.OrderBy(t => t.Service, StringComparer.OrdinalIgnoreCase)
+                         .ThenBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
+                         .Select(t => new ThreadFilterChip(t, contact.ThreadIds.Contains(t.Id))).ToList();
 
         AddEmailCommand = ReactiveCommand.Create(() => AddEmail(string.Empty, string.Empty));
     }
