@@ -17,15 +17,14 @@ public sealed class Harness : IDisposable
     public LocalRolodex Rolodex { get; }
     public UserSettingsService Settings { get; }
     public TestPicker Picker { get; } = new();
-    public TestTheme Theme { get; } = new();
     public MainViewModel Main { get; }
 
-    public Harness()
+    public Harness(IThemeService? theme = null)
     {
         Rolodex = LocalRolodex.Open(Folder.Path);
         Settings = new UserSettingsService(AppPaths.SettingsFileIn(Folder.Path));
         Settings.Load();
-        Main = new MainViewModel(Rolodex.Store, Theme, Settings, new TestEnvironment(), Picker, Rolodex.Spaces);
+        Main = new MainViewModel(Rolodex.Store, theme ?? new TestTheme(), Settings, new TestEnvironment(), Picker, Rolodex.Spaces);
     }
 
     public ContactsViewModel Contacts => Main.Contacts;
