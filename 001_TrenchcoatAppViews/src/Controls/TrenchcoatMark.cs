@@ -1,3 +1,4 @@
+// Placeholder for the brand mark, whose art is not part of these files: it draws nothing.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -5,8 +6,7 @@ using Avalonia.Media;
 namespace Trenchcoat.App.Controls;
 
 /// <summary>
-/// Placeholder for the brand mark. The mark's art is not part of these files, so this control
-/// draws nothing: it only takes the size and the properties the views set on it.
+/// Takes the size and the properties the views set on the mark, and draws nothing.
 /// </summary>
 public sealed class TrenchcoatMark : Control
 {
