@@ -8,6 +8,7 @@ using Avalonia.VisualTree;
 using ReactiveUI.Avalonia;
 using Trenchcoat.App;
 using Trenchcoat.App.Controls;
+using Trenchcoat.App.ViewModels;
 using Trenchcoat.App.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Trenchcoat.Tests.HeadlessApp))]
@@ -139,5 +140,20 @@ public sealed class DesktopTests : IDisposable
         var thread = Assert.Single(await _app.Rolodex.Store.GetThreadsAsync(TestContext.Current.CancellationToken));
         Assert.Equal("Signal · family", thread.Label);
         Assert.Equal("family", Find<ThreadsView>().GetVisualDescendants().OfType<TextBox>().Last().Text);
+    }
+
+    [AvaloniaFact]
+    public void Renaming_the_current_space_keeps_it_shown_in_the_title_bar_picker()
+    {
+        Click(_window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("nav")).ElementAt(3));
+        var name = Find<TextBox>(t => t.PlaceholderText == "space name");
+        Click(name);
+        name.SelectAll();
+        _window.KeyTextInput("Home");
+        Click(ButtonSaying("save"));
+
+        var picker = Find<SpaceSwitcher>().GetVisualDescendants().OfType<ComboBox>().Single();
+        Assert.Equal("Home", Assert.IsType<SpaceItem>(picker.SelectedItem).Name);
+        Assert.Contains("Home", picker.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
     }
 }

@@ -30,7 +30,14 @@ public sealed class SpaceSwitcher : UserControl
             DisplayMemberBinding = new Binding(nameof(SpaceItem.Name)),
             SelectedValueBinding = new Binding(nameof(SpaceItem.Id)),
         };
-        picker[!ItemsControl.ItemsSourceProperty] = this[!SpacesProperty];
+        // A rebuilt list holds new items, so the picker drops its selection; the id it held is put back.
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property != SpacesProperty) return;
+            var id = SelectedId;
+            picker.ItemsSource = Spaces;
+            SetCurrentValue(SelectedIdProperty, id);
+        };
         picker[!!SelectingItemsControl.SelectedValueProperty] = this[!!SelectedIdProperty];
 
         var create = new Button { Content = "+ space", VerticalAlignment = VerticalAlignment.Center };
