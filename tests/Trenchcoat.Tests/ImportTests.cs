@@ -138,9 +138,9 @@ public class ImportTests
     [Fact]
     public void VCard_reads_folded_lines_quoted_printable_escapes_and_grouped_labels()
     {
-        var contact = Only("c.vcf", "BEGIN:VCARD\r\nN;ENCODING=QUOTED-PRINTABLE:Ren=C3=A9e;Jos=\r\nN:ignored\r\nNOTE:one\\, two\\nthree\r\n  continued\r\nitem1.EMAIL:j@x.example\r\nitem1.X-ABLabel:_$!<Home>!$_\r\nEND:VCARD\r\n").Contact;
+        var contact = Only("c.vcf", "BEGIN:VCARD\r\nN;ENCODING=QUOTED-PRINTABLE:Ren=C3=\r\n=A9e;Mary=\r\n Ann\r\nN:ignored\r\nNOTE:one\\, two\\nthree\r\n  continued\r\nitem1.EMAIL:j@x.example\r\nitem1.X-ABLabel:_$!<Home>!$_\r\nEND:VCARD\r\n").Contact;
         Assert.Equal("Renée", contact.LastName);
-        Assert.Equal("Jos", contact.FirstName);
+        Assert.Equal("Mary Ann", contact.FirstName);
         Assert.Equal("one, two\nthree continued", contact.Notes);
         Assert.Equal(new ContactEmail("personal", "j@x.example"), contact.Emails[0]);
 

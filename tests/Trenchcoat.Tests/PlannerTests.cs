@@ -43,6 +43,15 @@ public class PlannerTests
         Assert.Equal("fills phone, 1 email", update.Summary);
         Assert.Contains("folded with record 2 (same address).", update.Warnings);
         Assert.Equal((Now, Now), (plan.Entries[1].Contact.CreatedAt, plan.Entries[1].Contact.UpdatedAt));
+
+        // Records with no address in common that match one contact still give it a single entry.
+        var both = Ada("ada@x.example", "lovelace@x.example");
+        var stored = Assert.Single(ContactImportPlanner.Plan(
+            Parsed(Ada("ada@x.example"), Ada("lovelace@x.example") with { Phone = "555" }), [both], [], [], Now).Entries);
+        Assert.Equal((ImportAction.Update, both.Id, "fills phone"), (stored.Action, stored.Contact.Id, stored.Summary));
+        var created = Assert.Single(ContactImportPlanner.Plan(
+            Parsed(Ada("ada@x.example"), Ada("lovelace@x.example") with { Phone = "555" }, Ada("ada@x.example", "lovelace@x.example")), [], [], [], Now).Entries);
+        Assert.Equal((ImportAction.Create, "555", 2), (created.Action, created.Contact.Phone, created.Contact.Emails.Count));
     }
 
     [Fact]

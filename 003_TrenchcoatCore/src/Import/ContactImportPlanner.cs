@@ -44,9 +44,25 @@ public static class ContactImportPlanner
                 // record is stamped with <c>now</c>. A merge that changes nothing is noted as a
                 // skip, not rewritten.
                 var (merged, fills) = Merge(match, contact, now);
+                // A contact this plan already holds an entry for (a creation, an update or a skip)
+                // keeps that one entry, which takes the merge; a skip that now fills something
+                // becomes an update, its summary counted against the stored contact.
+                var prior = entries.FindIndex(e => e.Contact.Id == match.Id);
+                if (prior >= 0)
+                {
+                    var stored = entries[prior].Existing;
+                    pending[merged.Id] = merged;
+                    entries[prior] = entries[prior] with
+                    {
+                        Action = stored is null ? ImportAction.Create : fills.Count > 0 ? ImportAction.Update : entries[prior].Action,
+                        Contact = merged,
+                        Summary = stored is null || fills.Count == 0 ? entries[prior].Summary : "fills " + string.Join(", ", Merge(stored, merged, now).fills),
+                        Warnings = entries[prior].Warnings.Concat(record.Warnings).Append($"folded with {record.Source} (same address).").Distinct().ToList(),
+                    };
+                }
                 // No fills means the match is returned unchanged and UpdatedAt is not bumped; only
                 // an update is recorded in pending.
-                if (fills.Count == 0)
+                else if (fills.Count == 0)
                     entries.Add(new ImportPlanEntry(ImportAction.Skip, match, match, "already up to date", record.Warnings));
                 else
                 {

@@ -166,7 +166,8 @@ public static class VCardParser
         return cards;
     }
 
-    /// <summary>RFC 6350 line unfolding: a line starting with space/tab continues the previous one.</summary>
+    /// <summary>RFC 6350 line unfolding: a line starting with space/tab continues the previous one,
+    /// and so does any line after a quoted-printable line ending in a vCard 2.1 soft break '='.</summary>
     private static IEnumerable<string> Unfold(string text)
     {
         if (text.Length > 0 && text[0] == '\uFEFF')
@@ -180,6 +181,15 @@ public static class VCardParser
         foreach (string raw in lines)
         {
             string line = raw.TrimEnd('\r');
+            // The soft break '=' is dropped and the next line is taken as it stands, leading
+            // blanks included, so a character whose bytes straddle the break still decodes.
+            if (havePending && sb.Length > 0 && sb[^1] == '=' &&
+                sb.ToString().Split(':', 2)[0].Contains("QUOTED-PRINTABLE", StringComparison.OrdinalIgnoreCase))
+            {
+                sb.Length--;
+                sb.Append(line);
+                continue;
+            }
             // Exactly one leading space or tab is removed; a continuation line before any other
             // line starts a new line of its own.
             if (havePending && line.Length > 0 && (line[0] == ' ' || line[0] == '\t'))
