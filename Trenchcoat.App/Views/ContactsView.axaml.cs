@@ -16,7 +16,7 @@ public partial class ContactsView : UserControl
     {
         // Must run before any named control or markup content is accessed.
         InitializeComponent();
-        // The list rows and the editor are built in code by the builders in the other pieces.
+        // The list rows and the editor are built in code by the builders in the other partial files.
         ContactList.ItemTemplate = new FuncDataTemplate<ContactItem>((_, _) => ContactTemplates.BuildContactRow());
         EditorHost.Content = BuildContactEditor();
     }

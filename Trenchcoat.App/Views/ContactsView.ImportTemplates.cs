@@ -14,13 +14,13 @@ public partial class ContactsView : UserControl
     /// The item argument is ignored. Bindings resolve by property name against the row's
     /// DataContext and are not checked at compile time.
     /// </summary>
-    public static IDataTemplate ContactRowTemplate { get; } =
-        new FuncDataTemplate<object>((_, _) => BuildContactRow());
+    public static IDataTemplate ImportRowTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => BuildImportRow());
 
     public static IDataTemplate CaptionTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildCaption());
 
-    private static Control BuildContactRow()
+    private static Control BuildImportRow()
     {
         var row = new Border();
         row.Classes.Add("row");
@@ -71,10 +71,10 @@ public partial class ContactsView : UserControl
         pill.Margin = new Thickness(8, 1, 0, 0);
         grid.Children.Add(pill);
 
-        var status = new TextBlock();
-        status.Classes.Add("muted");
-        status.Bind(TextBlock.TextProperty, new Binding("ActionLabel"));
-        pill.Child = status;
+        var action = new TextBlock();
+        action.Classes.Add("muted");
+        action.Bind(TextBlock.TextProperty, new Binding("ActionLabel"));
+        pill.Child = action;
 
         return row;
     }

@@ -4,6 +4,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Trenchcoat.App.ViewModels;
@@ -19,18 +20,18 @@ public partial class ContactsView : UserControl
 
     private static readonly FuncDataTemplate<object> ChipTemplate = new((_, _) => BuildChip());
 
-    protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
+    protected override void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
         // Tunnel routing runs this handler before the focused child, so a TextBox cannot consume
         // the keys first. OnUnloaded removes it, so reloading the view never leaves two handlers.
-        this.AddHandler(InputElement.KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
     }
 
-    protected override void OnUnloaded(Avalonia.Interactivity.RoutedEventArgs e)
+    protected override void OnUnloaded(RoutedEventArgs e)
     {
         base.OnUnloaded(e);
-        this.RemoveHandler(InputElement.KeyDownEvent, OnKeyDown);
+        RemoveHandler(InputElement.KeyDownEvent, OnKeyDown);
     }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)

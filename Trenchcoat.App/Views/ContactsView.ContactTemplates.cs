@@ -25,7 +25,7 @@ namespace Trenchcoat.App.Views
                 chip.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
                 // Space goes only on the right and bottom, so wrapped chips stay apart without a
                 // gap at the panel's top-left edge.
-                chip.Margin = new Thickness(0d, 0d, 6d, 6d);
+                chip.Margin = new Thickness(0, 0, 6, 6);
                 return chip;
             }
 
@@ -41,14 +41,14 @@ namespace Trenchcoat.App.Views
                 chip.BindClass("selected", new Binding("IsSelected"), null);
                 chip.Bind(ContentControl.ContentProperty, new Binding("Name"));
                 chip.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
-                chip.Margin = new Thickness(0d, 0d, 6d, 6d);
+                chip.Margin = new Thickness(0, 0, 6, 6);
                 return chip;
             }
 
             public static Control BuildContactRow()
             {
                 // The star column takes the width left after the pill, so details stay bounded and
-                // the notes ellipsis can apply.
+                // the threads ellipsis can apply.
                 var row = new Grid
                 {
                     ColumnDefinitions = new ColumnDefinitions("*,Auto")
@@ -56,14 +56,14 @@ namespace Trenchcoat.App.Views
 
                 var details = new StackPanel
                 {
-                    Spacing = 2d
+                    Spacing = 2
                 };
                 Grid.SetColumn(details, 0);
                 row.Children.Add(details);
 
                 var name = new TextBlock
                 {
-                    FontSize = 13d
+                    FontSize = 13
                 };
                 name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
                 details.Children.Add(name);
@@ -73,24 +73,24 @@ namespace Trenchcoat.App.Views
                 subtitle.Bind(TextBlock.TextProperty, new Binding("SubLine"));
                 details.Children.Add(subtitle);
 
-                var email = new TextBlock();
-                email.Classes.Add("caption");
+                var tags = new TextBlock();
+                tags.Classes.Add("caption");
                 // A resource observable, not a one-off lookup, so the brush resolves once the
                 // control joins the tree and follows later resource changes.
-                email.Bind(TextBlock.ForegroundProperty, email.GetResourceObservable("GutBrush"));
-                email.Bind(TextBlock.TextProperty, new Binding("TagLine"));
-                email.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
-                details.Children.Add(email);
+                tags.Bind(TextBlock.ForegroundProperty, tags.GetResourceObservable("GutBrush"));
+                tags.Bind(TextBlock.TextProperty, new Binding("TagLine"));
+                tags.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
+                details.Children.Add(tags);
 
-                var notes = new TextBlock();
-                notes.Classes.Add("caption");
-                notes.Bind(TextBlock.ForegroundProperty, notes.GetResourceObservable("GutBrush"));
-                notes.Bind(TextBlock.TextProperty, new Binding("ThreadLine"));
-                notes.Bind(Visual.IsVisibleProperty, new Binding("HasThreads"));
+                var threads = new TextBlock();
+                threads.Classes.Add("caption");
+                threads.Bind(TextBlock.ForegroundProperty, threads.GetResourceObservable("GutBrush"));
+                threads.Bind(TextBlock.TextProperty, new Binding("ThreadLine"));
+                threads.Bind(Visual.IsVisibleProperty, new Binding("HasThreads"));
                 // Trimming works only because the star column limits the width; in an Auto column
                 // the text would widen the row instead.
-                notes.TextTrimming = TextTrimming.CharacterEllipsis;
-                details.Children.Add(notes);
+                threads.TextTrimming = TextTrimming.CharacterEllipsis;
+                details.Children.Add(threads);
 
                 var pill = new Border();
                 Grid.SetColumn(pill, 1);
@@ -98,13 +98,13 @@ namespace Trenchcoat.App.Views
                 // Top alignment keeps the pill level with the name while the optional lines make
                 // the row taller.
                 pill.VerticalAlignment = VerticalAlignment.Top;
-                pill.Margin = new Thickness(8d, 1d, 0d, 0d);
+                pill.Margin = new Thickness(8, 1, 0, 0);
                 row.Children.Add(pill);
 
-                var status = new TextBlock();
-                status.Classes.Add("muted");
-                status.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
-                pill.Child = status;
+                var kind = new TextBlock();
+                kind.Classes.Add("muted");
+                kind.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
+                pill.Child = kind;
 
                 return row;
             }
