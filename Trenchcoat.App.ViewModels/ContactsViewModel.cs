@@ -17,7 +17,7 @@ namespace Trenchcoat.App.ViewModels;
 /// new one.
 ///
 /// One rule: the surface exposes nothing unreachable. There's a New entry point, so
-/// contacts are reachable from every platform the moment this lands.
+/// contacts can be created from every platform.
 ///
 /// Edit semantics are whole-record replace, no history — the person row of a
 /// contact is shared identity (every surface resolves through it), so a realised

@@ -129,7 +129,7 @@ public sealed class SpaceRowViewModel : ReactiveObject
                 },
             });
         }
-        catch (Exception exc) when (exc is InvalidOperationException or System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception exc) when (exc is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             Error = exc.Message.ToLowerInvariant();
         }

@@ -88,7 +88,7 @@ public sealed class SpaceSettingsViewModel : ReactiveObject
             NewIsDeviceOnly = true;
             StatusMessage = string.Empty;
         }
-        catch (Exception exc) when (exc is InvalidOperationException or System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception exc) when (exc is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             StatusMessage = exc.Message.ToLowerInvariant();
         }

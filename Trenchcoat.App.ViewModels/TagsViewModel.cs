@@ -72,7 +72,7 @@ public sealed class TagsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not reach the store — " + ex.Message;
             return;
@@ -122,7 +122,7 @@ public sealed class TagsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not save tag — " + ex.Message;
             return;
@@ -154,7 +154,7 @@ public sealed class TagsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not save tag — " + ex.Message;
             return;
@@ -172,7 +172,7 @@ public sealed class TagsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not delete tag — " + ex.Message;
             return;

@@ -75,7 +75,7 @@ public sealed class ThreadsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not reach the store — " + ex.Message;
             return;
@@ -133,7 +133,7 @@ public sealed class ThreadsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not save thread — " + ex.Message;
             return;
@@ -170,7 +170,7 @@ public sealed class ThreadsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not save thread — " + ex.Message;
             return;
@@ -188,7 +188,7 @@ public sealed class ThreadsViewModel : ReactiveObject
         catch (Exception ex) when (ex is HttpRequestException
                                    || ex is TaskCanceledException
                                    || ex is InvalidOperationException
-                                   || ex is System.IO.IOException)
+                                   || ex is IOException)
         {
             StatusMessage = "could not delete thread — " + ex.Message;
             return;

@@ -44,7 +44,7 @@ static class Program
     /// it must not construct services (the previewer has none to give it), so
     /// the bootstrap above is kept out of this path.
     /// </summary>
-    public static Avalonia.AppBuilder BuildAvaloniaApp()
+    public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<Trenchcoat.App.App>()
             .UsePlatformDetect()
             .LogToTrace()

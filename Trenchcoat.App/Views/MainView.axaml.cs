@@ -1,18 +1,4 @@
-using Avalonia;
-using Avalonia.Collections;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Data;
-using Avalonia.Data.Converters;
-using Avalonia.Input;
-using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Media;
-using Avalonia.Media.Immutable;
-using Avalonia.Controls.Shapes;
-using Trenchcoat.App.ViewModels;
-using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Trenchcoat.App.Views;
 

@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Interactivity;
-using Trenchcoat.App.ViewModels;
 
 namespace Trenchcoat.App.Views;
 
